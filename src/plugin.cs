@@ -75,11 +75,11 @@ namespace Lanbevik.LethalBotsWalkieProximity
 
                 // The WalkieTalkie declaration is preferred; the GrabbableObject one is used
                 // otherwise, and then every item's call reaches the prefix, which filters by type.
-                MethodInfo onClick = AccessTools.Method(_walkieType, "ItemInteractLeftRightOnClient", new Type[] { typeof(bool) })
+                MethodInfo onClick = AccessTools.DeclaredMethod(_walkieType, "ItemInteractLeftRightOnClient", new Type[] { typeof(bool) })
                                   ?? AccessTools.Method(gr, "ItemInteractLeftRightOnClient", new Type[] { typeof(bool) });
 
                 // push-to-talk: WalkieTalkie's override if present, otherwise the base method.
-                MethodInfo transmit = AccessTools.Method(_walkieType, "UseItemOnClient", new Type[] { typeof(bool) })
+                MethodInfo transmit = AccessTools.DeclaredMethod(_walkieType, "UseItemOnClient", new Type[] { typeof(bool) })
                                   ?? AccessTools.Method(gr, "UseItemOnClient", new Type[] { typeof(bool) });
 
                 // transmit is left out of this check on purpose: the turn-on patch alone is enough
