@@ -68,12 +68,9 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (line.Length > 0 && !line.StartsWith("#") && line.Contains('='))
-                {
-                    int eq = line.IndexOf('=');
-                    _values[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
-                }
+                else if (eq >= 0 && !line.StartsWith("#")) _values[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
 
