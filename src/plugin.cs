@@ -159,8 +159,7 @@ namespace Lanbevik.LethalBotsWalkieProximity
             if (holder == null) return false;
             object sorObj = _sorInstance.GetValue(null, null);
             if (sorObj == null) return false;
-            object localObj = _localPlayer.GetValue(sorObj);
-            var local = localObj as Component;
+            var local = _localPlayer.GetValue(sorObj) as Component;
             if (local == null) return false;
 
             // Comparing Components compares the same PlayerControllerB, so the local player's own
@@ -180,9 +179,8 @@ namespace Lanbevik.LethalBotsWalkieProximity
 
             // What radius does a chat command reach? (LethalBotsCommands is the source of truth here.)
             float dist2 = (holder.transform.position - local.transform.position).sqrMagnitude;
-            bool cmdOk = cUseCommandRange != null && cUseCommandRange.Value;
             float range; bool alwaysIn;
-            if (cmdOk && TryGetCommandRange(out range, out alwaysIn))
+            if (cUseCommandRange != null && cUseCommandRange.Value && TryGetCommandRange(out range, out alwaysIn))
             {
                 // With RequireRange off, chat commands reach everywhere, so every bot counts as
                 // near regardless of distance.
